@@ -38,14 +38,14 @@ public class PluginTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private string SettingsFile => File.ReadAllText(Path.Combine(_folder, "torverel.randomappearance.cfg"));
+    private string SettingsPath => Path.Combine(_folder, "torverel.randomappearance.cfg");
 
     private FejdStartup Start(string settings = null)
     {
         if (settings != null)
         {
             Directory.CreateDirectory(_folder);
-            File.WriteAllText(Path.Combine(_folder, "torverel.randomappearance.cfg"), settings);
+            File.WriteAllText(SettingsPath, settings);
         }
         _manager = new GameObject("Manager");
         _plugin = _manager.AddComponent<RandomAppearancePlugin>();
@@ -83,7 +83,7 @@ public class PluginTests : IDisposable
         FejdStartup screen = Start("[Button]\nOffsetX = 25\n");
         foreach (string line in new[] { "Enabled = true", "Label = ", "OffsetX = 25", "OffsetY = 0",
                      "MinSecondsBetweenClicks = 0.3", "RandomizeGender = false" })
-            Assert.Contains(line, SettingsFile);
+            Assert.Contains(line, File.ReadAllText(SettingsPath));
         Assert.Contains("[Info   :RandomAppearance] RandomAppearance 1.0.0 loaded.", _log.ToString());
         Assert.Equal(-475f, Position(Open(screen)).x);
     }
@@ -204,7 +204,7 @@ public class PluginTests : IDisposable
         Open(screen);
         Engine.RunFrame(1f);
         Assert.Single(_log.ToString().Split('\n'), l => l.Contains("[Error  :RandomAppearance] No native button found"));
-        Assert.Contains("Enabled = false", SettingsFile);
+        Assert.Contains("Enabled = false", File.ReadAllText(SettingsPath));
     }
 
     [Fact]
