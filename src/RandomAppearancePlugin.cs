@@ -233,21 +233,21 @@ namespace RandomAppearance
             if (pc == null || pc.m_selectedHair == null || pc.m_hairTone == null)
                 return null;
 
-            Transform markerContainer = null;
+            Transform sharedAncestor = null;
             for (Transform t = pc.m_selectedHair.transform; t != null; t = t.parent)
             {
                 if (pc.m_hairTone.transform.IsChildOf(t))
                 {
-                    markerContainer = t;
+                    sharedAncestor = t;
                     break;
                 }
             }
-            if (markerContainer == null)
+            if (sharedAncestor == null)
                 return null;
 
             // Layout is refreshed so that the widths measured below reflect the current frame.
             Canvas.ForceUpdateCanvases();
-            for (Transform current = markerContainer;
+            for (Transform current = sharedAncestor;
                  current != null && current != stop;
                  current = current.parent)
             {
@@ -259,7 +259,7 @@ namespace RandomAppearance
                 return rt;
             }
 
-            return markerContainer as RectTransform;
+            return sharedAncestor as RectTransform;
         }
 
         /// <summary>
